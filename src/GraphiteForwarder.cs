@@ -13,7 +13,7 @@ namespace GraphiteForwarder
     {
         public String CategoryName;
         public String CategoryNameAlias;
-        public String InstanceName;
+        public String InstanceName = "";
         public String InstanceNameAlias;
         public String CounterName;
         public String CounterNameAlias;
