@@ -179,6 +179,7 @@ namespace GraphiteForwarder
         {
             try
             {
+                    if (m_oNetworkStream == null) { NetworkInit(); }
                     Byte[] data = System.Text.Encoding.ASCII.GetBytes(sMessage);
                     m_oNetworkStream.Write(data, 0, data.Length);
             }
@@ -301,6 +302,10 @@ namespace GraphiteForwarder
 
                     Debug("\t\tNetwork card: " + oNetworkInterface.Name + "(" + oNetworkInterface.Description + ")");
                     oCounterData.GraphiteKey += "." + String.Format(oCounterData.InstanceNameAlias, oCounterData.InstanceName, oNetworkInterface.Name);
+                }
+                else
+                {
+                    oCounterData.GraphiteKey += "." + String.Format(oCounterData.InstanceNameAlias, oCounterData.InstanceName);
                 }
             }
             else
@@ -530,8 +535,8 @@ namespace GraphiteForwarder
                 oConfigXml.Load(m_sConfigFile);
 
                 XmlNode oConfigHostXml = oConfigXml.SelectSingleNode("//Config/Host");
-                String sHostNameAlias = null;
-                GetXmlAttribute(oConfigHostXml, "alias", out sHostNameAlias, "{0}");
+                String sHostNameAlias = "{0}";
+                if (oConfigHostXml != null) { GetXmlAttribute(oConfigHostXml, "alias", out sHostNameAlias, "{0}"); }
                 Debug("Host alias: " + sHostNameAlias);
 
                 /*Graphite (required)

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -37,14 +38,14 @@ namespace GraphiteForwarder.Tests
         private string WriteConfig(string sGraphite, string sCategories)
         {
             string sFile = Path.GetTempFileName();
-            File.WriteAllText(sFile, "<Config><Host alias=\"testhost\"/>" + sGraphite + sCategories + "</Config>");
+            File.WriteAllText(sFile, "<Config>" + sGraphite + sCategories + "</Config>");
             MainCode.m_sConfigFile = sFile;
             return sFile;
         }
 
         private string WriteConfig(string sCategories)
         {
-            return WriteConfig("<Graphite host=\"127.0.0.1\" port=\"" + Port + "\"/>", sCategories);
+            return WriteConfig("<Host alias=\"testhost\"/><Graphite host=\"127.0.0.1\" port=\"" + Port + "\"/>", sCategories);
         }
 
         private const string CPU = "<Categories interval=\"1\"><Category name=\"Processor\" alias=\"cpu\"><Counter name=\"% Processor Time\" alias=\"busy\"/></Category></Categories>";
@@ -112,8 +113,9 @@ namespace GraphiteForwarder.Tests
         [Fact]
         public void IntervalUnderOneSecondIsReplacedByThirty()
         {
-            WriteConfig("<Categories interval=\"0.5\"/>");
+            WriteConfig("<Graphite host=\"127.0.0.1\" port=\"" + Port + "\"/>", "<Categories interval=\"0.5\"/>");
             Assert.True(MainCode.GoGo());
+            Assert.Contains("Host alias: {0}", m_oOutput.ToString());
             Assert.Contains("Interval set to 30 seconds.", m_oOutput.ToString());
             Assert.Contains("Default interval: 30", m_oOutput.ToString());
         }
@@ -149,9 +151,25 @@ namespace GraphiteForwarder.Tests
             {
                 AssertLine(oReader.ReadLine());
             }
+            int iPort = Port;
             using (StreamReader oReader = Accept(m_oListener))
             {
                 AssertLine(oReader.ReadLine());
+                m_oListener.Stop();
+            }
+            for (int i = 0; i < 100 && !m_oOutput.ToString().Contains("Can't connect to Graphite"); i++) { Thread.Sleep(100); }
+            TcpListener oBack = new TcpListener(IPAddress.Loopback, iPort);
+            oBack.Start();
+            try
+            {
+                using (StreamReader oReader = Accept(oBack))
+                {
+                    AssertLine(oReader.ReadLine());
+                }
+            }
+            finally
+            {
+                oBack.Stop();
             }
             Assert.Contains("Can't send (testhost.cpu.busy", m_oOutput.ToString());
         }
