@@ -480,7 +480,7 @@ namespace GraphiteForwarder
         {
             o = null;
 
-            if (oNode.Attributes[sAttributeName] == null)
+            if (oNode == null || oNode.Attributes[sAttributeName] == null)
             {
                 if (defaultValue == null)
                 {
@@ -535,8 +535,8 @@ namespace GraphiteForwarder
                 oConfigXml.Load(m_sConfigFile);
 
                 XmlNode oConfigHostXml = oConfigXml.SelectSingleNode("//Config/Host");
-                String sHostNameAlias = "{0}";
-                if (oConfigHostXml != null) { GetXmlAttribute(oConfigHostXml, "alias", out sHostNameAlias, "{0}"); }
+                String sHostNameAlias = null;
+                GetXmlAttribute(oConfigHostXml, "alias", out sHostNameAlias, "{0}");
                 Debug("Host alias: " + sHostNameAlias);
 
                 /*Graphite (required)
