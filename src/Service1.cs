@@ -23,7 +23,7 @@ namespace GraphiteForwarder
 
             do
             { 
-                bHalt = m_oManualResetEvent.WaitOne(-1, true);
+                bHalt = m_oManualResetEvent.WaitOne(Timeout.Infinite, true);
             } while (!bHalt);
 
             MainCode.FullStop();
