@@ -634,7 +634,7 @@ namespace GraphiteForwarder
 
                         foreach (XmlNode oInstanceXml in oInstanceXmls)
                         {
-                            Double x = oInterval;
+                            Double oInstanceInterval = oInterval;
                             CounterData oCounterDataInstanesTemplate = CloneCounterData(oCounterDataTemplate);
                             
 
@@ -644,12 +644,12 @@ namespace GraphiteForwarder
                                 continue;
                             }
 
-                            GetXmlAttribute(oInstanceXml, "interval", out x, oInterval);
+                            GetXmlAttribute(oInstanceXml, "interval", out oInstanceInterval, oInterval);
 
-                            if (x < MINIMUM_INTERVAL)
+                            if (oInstanceInterval < MINIMUM_INTERVAL)
                             {
                                 ReportWarning("Interval set to " + DEFAULT_INTERVAL + " seconds. (" + oInstanceXml.OuterXml + ")", null);
-                                x = DEFAULT_INTERVAL;
+                                oInstanceInterval = DEFAULT_INTERVAL;
                             }
 
                             GetXmlAttribute(oInstanceXml, "alias", out oCounterDataInstanesTemplate.InstanceNameAlias, "{0}");
@@ -664,7 +664,7 @@ namespace GraphiteForwarder
                                     if (oCounterDataInstances.InstanceName.ToLower() != "_total")
                                     {
                                         Debug("\tInstance: " + oCounterDataInstances.InstanceName);
-                                        LoadInstance(m_oData, oCounterDataInstances, oInstanceXml, x);
+                                        LoadInstance(m_oData, oCounterDataInstances, oInstanceXml, oInstanceInterval);
                                     }
                                 }
                             }
@@ -672,7 +672,7 @@ namespace GraphiteForwarder
                             {
 
                                 Debug("\tInstance: " + oCounterDataInstanesTemplate.InstanceName);
-                                LoadInstance(m_oData, oCounterDataInstanesTemplate, oInstanceXml, x);
+                                LoadInstance(m_oData, oCounterDataInstanesTemplate, oInstanceXml, oInstanceInterval);
                             }
                         }
                     }
