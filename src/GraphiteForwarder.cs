@@ -127,8 +127,8 @@ namespace GraphiteForwarder
             DateTime oTimestamp = new DateTime(oCounterSample.TimeStamp100nSec, DateTimeKind.Utc);
             oTimestamp = oTimestamp.AddYears(1600);
             TimeSpan oT = oTimestamp - m_dUnixStartDate;
-            double iTimestamp = oT.TotalSeconds;
-            string sMessage = oCounterData.GraphiteKey + " " + fValue.ToString(System.Globalization.CultureInfo.CreateSpecificCulture("en-US")) + " " + (long)iTimestamp + " \n";
+            double dTimestamp = oT.TotalSeconds;
+            string sMessage = oCounterData.GraphiteKey + " " + fValue.ToString(System.Globalization.CultureInfo.CreateSpecificCulture("en-US")) + " " + (long)dTimestamp + " \n";
 
             if (m_oData != null)
             {
