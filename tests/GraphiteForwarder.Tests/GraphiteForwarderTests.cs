@@ -158,6 +158,7 @@ namespace GraphiteForwarder.Tests
                 m_oListener.Stop();
             }
             for (int i = 0; i < 100 && !m_oOutput.ToString().Contains("Can't connect to Graphite"); i++) { Thread.Sleep(100); }
+            Assert.Contains("Can't connect to Graphite", m_oOutput.ToString());
             TcpListener oBack = new TcpListener(IPAddress.Loopback, iPort);
             oBack.Start();
             try
